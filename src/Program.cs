@@ -108,10 +108,15 @@ namespace ZALLELOR.Patch.Log4net
 
                     else
                     {
-                        // With no existing binding section, a runtime block is added before the
-                        // closing configuration tag. If that tag is absent, the text is written
-                        // back unchanged.
-                        ContentReplaced = ContentFile.Replace(@"</configuration>", @"<runtime>
+                        // With no existing binding section, a binding block is added to the runtime
+                        // section, which is first added before the closing configuration tag if the
+                        // file has none. If neither tag is present, the text is written back unchanged.
+                        if (!ContentFile.Contains("</runtime>"))
+                        {
+                            ContentFile = ContentFile.Replace("</configuration>", "<runtime></runtime></configuration>");
+                        }
+
+                        ContentReplaced = ContentFile.Replace(@"</runtime>", @"
                         <assemblyBinding xmlns = ""urn:schemas-microsoft-com:asm.v1"">
                             <!--PATCH v2018-1285-->
                             <dependentAssembly>
@@ -119,8 +124,7 @@ namespace ZALLELOR.Patch.Log4net
                                 <bindingRedirect oldVersion = ""0.0.0.0 - 2.0.15.0"" newVersion = ""2.0.15.0"" />
                             </dependentAssembly>
                         </assemblyBinding>
-                        </runtime>
-                        </configuration>");
+                        </runtime>");
                     }
 
 

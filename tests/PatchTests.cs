@@ -68,6 +68,8 @@ namespace ZALLELOR.Patch.Log4net.Tests
             var withBinding = Write(Path.Combine("One", "app.config"),
                 "<configuration><runtime><assemblyBinding xmlns=\"urn:schemas-microsoft-com:asm.v1\"></assemblyBinding></runtime></configuration>");
             var withoutBinding = Write(Path.Combine("One", "Nested", "web.config"), "<configuration></configuration>");
+            var withRuntime = Write(Path.Combine("Two", "runtime.config"),
+                "<configuration><runtime><gcServer enabled=\"true\"/></runtime></configuration>");
             var patchedContent = "<configuration>" + Marker + "</configuration>";
             var patched = Write(Path.Combine("Two", "done.config"), patchedContent);
             File.WriteAllText(Path.Combine(WorkDir, "log4net.dll"), "new dll");
@@ -83,9 +85,10 @@ namespace ZALLELOR.Patch.Log4net.Tests
             Assert.Equal("new dll", File.ReadAllText(oldDll));
             Assert.Equal("new dll", File.ReadAllText(nestedDll));
             Assert.False(File.Exists(Path.Combine(Plugins, "Two", "log4net.dll")));
-            foreach (var config in new[] { withBinding, withoutBinding })
+            foreach (var config in new[] { withBinding, withoutBinding, withRuntime })
             {
                 var content = File.ReadAllText(config);
+                Assert.Equal(2, content.Split("<runtime>").Length);
                 Assert.Equal(2, content.Split(Marker).Length);
                 Assert.Equal(2, content.Split(Redirect).Length);
             }
