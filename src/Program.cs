@@ -28,7 +28,7 @@ namespace ZALLELOR.Patch.Log4net
                 if (!Patch(d))
                 {
                     EndPatch($"Veuillez essayer de lancer le programme en tant qu'administrateur.{Environment.NewLine} " +
-                        "Appuyer sur une touche pour quitter!");
+                        "Appuyer sur une touche pour quitter!", 1);
                 }
             }
             catch (Exception)
@@ -140,12 +140,12 @@ namespace ZALLELOR.Patch.Log4net
             return true;
         }
 
-        private static void EndPatch(string Message)
+        private static void EndPatch(string Message, int ExitCode = 0)
         {
             Console.Write(Message);
             Console.ReadKey();
-            // Exits with code 0 both on success and after the administrator prompt.
-            Environment.Exit(0);
+            // Exits with code 0 on success and 1 after the administrator prompt.
+            Environment.Exit(ExitCode);
         }
     }
 }
